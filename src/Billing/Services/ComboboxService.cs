@@ -1,0 +1,17 @@
+using System.Windows.Forms;
+using KDC.DomainModel.Billing;
+using KDC.Persistence.Billing;
+using CMN;
+
+namespace Billing.Services
+{
+    /// <summary>
+    /// Has no members; BillingScreenService only constructs it and exposes it as Combobox.
+    /// </summary>
+    public class ComboboxService
+    {
+        public ComboboxService()
+        {
+        }
+    }
+}
