@@ -4,7 +4,6 @@ using System.Drawing.Printing;
 using System.Windows;
 using System.Drawing;
 using System.Linq;
-using StaffPrint;
 
 namespace Print1
 {
@@ -404,7 +403,7 @@ namespace Print1
 		protected int colSpan_ = 1;
 		protected int rowSpan_ = 1;
 		private int zorder_ = 0;
-		private Table.z row_;
+		private Table.TableRow row_;
 		private Table.Column col_;
 		protected Table table_;
 		protected float width_, height_;
