@@ -45,7 +45,7 @@ public class RemittanceTests
         var byLines = RALineFacade.Instance.GetByLines(Adapt.Open, new List<int> { sl.Id }).ToList();
         Assert.Equal(2, byLines.Count);
         // A stored line that also came in as recent is listed once.
-        var recent = new[] { new RALine { ICN = paid.ICN, Medicaid = paid.Medicaid, Provider = paid.Provider, ServiceDate = day, ProcedureCode = "T1019" } };
+        var recent = new[] { new RALine { Id = paid.Id, ICN = paid.ICN, Medicaid = paid.Medicaid, Provider = paid.Provider, ServiceDate = day, ProcedureCode = "T1019" } };
         Assert.Equal(2, byLines.Union(recent).Count());
     }
 

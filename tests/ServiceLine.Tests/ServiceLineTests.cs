@@ -211,8 +211,8 @@ namespace ServiceLine.Tests
             var ids = new[]
             {
                 AddLine(m, d, cpt: "R100"), AddLine(m, d.AddDays(31), cpt: "R100"), AddLine(m, d, cpt: "R100", rate: 7.5f, mod: "X"),
-                AddLine(m, d, active: false), AddLine(m, d, paid: 5), AddLine(m, d, cpt: "NONE"), AddLine(bad, d), AddLine(m, d.AddDays(41)),
-                AddLine(m, d, icd: ""), AddLine(m, d, status: "DENIED", eob: "E1"), AddLine(m, d, label: "CLAIM1"), AddLine(m, d)
+                AddLine(m, d, active: false), AddLine(m, d, paid: 20), AddLine(m, d, cpt: "NONE"), AddLine(bad, d), AddLine(m, d.AddDays(41)),
+                AddLine(m, d, icd: ""), AddLine(m, d, status: "DENIED", eob: "E1"), AddLine(m, d, label: "CLAIM1"), AddLine(m, d, paid: 5)
             };
             var lines = Load(d, d.AddDays(41), m, bad).ToDictionary(l => l.Id);
             Func<int, object[]> rate = id => new object[] { lines[id].CalculatedRate.AmountPerUnit, lines[id].CalculatedRate.Modifier, lines[id].ToBill };
@@ -266,7 +266,7 @@ namespace ServiceLine.Tests
             Assert.False(F.IsBillable(lines[paidSame], true));
 
             Assert.False(F.IsAdjustable(lines[older]));
-            Assert.False(F.IsAdjustable(lines[paidSame]));
+            Assert.True(F.IsAdjustable(lines[paidSame]));
             Assert.True(F.IsAdjustable(lines[paidLess]));
         }
 

@@ -38,17 +38,17 @@ namespace TELBELIA.DomainModel.Billing
 
         public bool IsPaid => Status == "PAID";
 
-        // The same claim line read twice (stored and recent) is one line.
+        // Stored and recent lines are rows of one table: the same row read twice is one line,
+        // while split lines of one claim (same ICN, code and date) stay apart.
         public override bool Equals(object obj)
         {
             var o = obj as RALine;
-            return o != null && o.ICN == ICN && o.Provider == Provider && o.Medicaid == Medicaid
-                && o.ServiceDate == ServiceDate && o.ProcedureCode == ProcedureCode && o.Modifier == Modifier;
+            return o != null && o.Id == Id;
         }
 
         public override int GetHashCode()
         {
-            return ICN.GetHashCode() ^ ServiceDate.GetHashCode() ^ (ProcedureCode ?? "").GetHashCode();
+            return Id;
         }
     }
 }

@@ -115,7 +115,7 @@ namespace TELBELIA.Persistence.Billing
             l.HasPADetailsCPT = cptDetails.Any();
             l.HasPADetailsOnDate = dateDetails.Any();
             l.HasPAMultiplyLines = modLines.Count > 1;
-            l.HasPAMultiplyDetails = dateDetails.Count != modLines.Count;
+            l.HasPAMultiplyDetails = l.ProgramType == MedicaidProviderType.FFS && dateDetails.Count != modLines.Count;
 
             var numbers = modLines.Select(x => x.PA).Distinct().ToList();
             l.PAInternalError = numbers.Count > 1 ? "PA CONFLICT: " + string.Join(", ", numbers) : null;
@@ -153,7 +153,8 @@ namespace TELBELIA.Persistence.Billing
         {
             if (!line.IsActive)
                 return new ServiceLineStatus(ServiceLineStatus.Types.Inactive, "Service is not active");
-            if (line.Paid > 0)
+            // Partly paid lines stay billable: lines of 100/40 and 50/0 give 110 claimable.
+            if (line.Paid > 0 && line.Paid >= line.ToBill)
                 return new ServiceLineStatus(ServiceLineStatus.Types.Paid, $"Paid ${line.Paid} of ${line.ToBill}");
             if (line.CalculatedRate.AmountPerUnit <= 0)
                 return new ServiceLineStatus(ServiceLineStatus.Types.NoRate, $"No rate for {line.CPT}");
@@ -199,11 +200,11 @@ namespace TELBELIA.Persistence.Billing
         }
 
         /// <summary>
-        /// Paid lines whose amount to bill differs from what was paid.
+        /// Paid lines, which adjustments and voids need.
         /// </summary>
         public bool IsAdjustable(ServiceLine line)
         {
-            return line.Paid > 0 && Math.Abs(line.ToBill - line.Paid) >= 0.01;
+            return line.Paid > 0;
         }
 
         /// <summary>
