@@ -2,6 +2,7 @@ using Billing.MMIS.NodeRobot;
 using CMN;
 using TELBELIA;
 using TELBELIA.DomainModel.Billing;
+using TELBELIA.EligibilityHelper;
 using TELBELIA.Robots.Pa;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,7 @@
 using Billing.MMIS.NodeRobot;
 using TELBELIA;
 using TELBELIA.DomainModel.Billing;
+using TELBELIA.EligibilityHelper;
 using TELBELIA.Persistence.Billing;
 using System;
 using System.Collections.Generic;

@@ -1,11 +1,9 @@
 using System.Windows.Forms;
 
 using CMN;
-using KDC.CMN;
-using KDC.CMN.Log;
-using KDC.DomainModel;
-using KDC.DomainModel.Billing;
-using KDC.Persistence.Billing;
+using TELBELIA.DomainModel;
+using TELBELIA.DomainModel.Billing;
+using TELBELIA.Persistence.Billing;
 using static System.Windows.Forms.Control;
 
 namespace Billing

@@ -1,19 +1,11 @@
-using Billing.SQL;
 using CMN;
 using DBMapper;
-using DBMapper.Service;
-using TELBELIA.Common;
 using TELBELIA.DomainModel.Billing;
-using TELBELIA.DomainModel.Common;
 using TELBELIA.Persistence;
 using TELBELIA.Persistence.Billing;
 using TELBELIA.Persistence.Common;
 using TELBELIA.Persistence.Facade.Cloud.Common;
-using TELBELIA.Persistence.Facade.Generic;
 using TELBELIA.Robots.Eligibility;
-using TELBELIA.Robots.RARobot;
-using TELBELIA.ServiceRequest.Model;
-using TELBELIA.ServiceRequest.Util;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -22,7 +14,6 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Utils.Dialog;
-using Utils.Report;
 using X12N;
 using static TELBELIA.EligibilityHelper.Engine;
 

@@ -1,5 +1,5 @@
-using KDC.DomainModel.Billing;
-using KDC.Persistence.Billing;
+using TELBELIA.DomainModel.Billing;
+using TELBELIA.Persistence.Billing;
 using System;
 using System.Linq;
 using System.Windows.Forms;

@@ -1,6 +1,6 @@
-using KDC.DomainModel;
-using KDC.DomainModel.Billing;
-using KDC.Persistence.Billing;
+using TELBELIA.DomainModel;
+using TELBELIA.DomainModel.Billing;
+using TELBELIA.Persistence.Billing;
 using System;
 using System.Linq;
 using System.Windows.Forms;

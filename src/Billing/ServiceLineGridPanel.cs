@@ -5,10 +5,10 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Drawing;
 using TELBELIA.DomainModel.Billing;
+using TELBELIA.EligibilityHelper;
 using DBMapper;
 using Common;
 using System.Linq.Expressions;
-using Utils.Report;
 using System.IO;
 using TELBELIA.Persistence.Billing;
 using TELBELIA.Persistence.Common;
@@ -155,7 +155,7 @@ namespace Billing
             // touched, because they are only assigned here.
             AssignControls(filtersPanel);
             btnProviderFilter.Click += (s, e) => { cobProviderFilter.SelectedIndex = -1; };
-            btnDepartmentFilter.Click += (s, e) => { cobDBFilter.SelectedIndex = -1; };
+            btnDepartmentFilter.Click += (s, e) => { cobDBFilter.SelectedIndex = 0; };
             btnNameFilter.Click += (s, e) => { teNameFilter.Clear(); };
             btnLabelFilter.Click += (s, e) => { teLabelFilter.Clear(); };
             btnErrorFilter.Click += (s, e) => { teErrorFilter.Clear(); };

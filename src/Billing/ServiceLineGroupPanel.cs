@@ -7,8 +7,8 @@ using System.Diagnostics.Contracts;
 using System.Windows.Forms;
 using System.Text;
 using System.Drawing;
-using KDC.DomainModel.Billing;
-using KDC.Persistence.Billing;
+using TELBELIA.DomainModel.Billing;
+using TELBELIA.Persistence.Billing;
 using CMN;
 
 namespace Billing
@@ -108,7 +108,7 @@ namespace Billing
                 return;
             if (e.Button != MouseButtons.Left)
                 return;
-            var entity = grid_.Rows[row].Tag as KDC.DomainModel.Billing.ServiceLineGroup;
+            var entity = grid_.Rows[row].Tag as TELBELIA.DomainModel.Billing.ServiceLineGroup;
             if (entity == null)
                 return;
 

@@ -1,6 +1,6 @@
 using System;
 using System.Windows.Forms;
-using KDC.DomainModel.Billing;
+using TELBELIA.DomainModel.Billing;
 
 
 namespace Billing.Services

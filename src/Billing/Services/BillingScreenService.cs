@@ -1,8 +1,8 @@
 using System;
 using System.Linq;
-using KDC.DomainModel.Billing;
-using KDC.Persistence.Facade.Cloud.Common;
-using KDC.Persistence.Billing;
+using TELBELIA.DomainModel.Billing;
+using TELBELIA.Persistence.Facade.Cloud.Common;
+using TELBELIA.Persistence.Billing;
 using System.Windows.Forms;
 using CMN;
 

@@ -1,6 +1,6 @@
 using System.Windows.Forms;
-using KDC.DomainModel.Billing;
-using KDC.Persistence.Billing;
+using TELBELIA.DomainModel.Billing;
+using TELBELIA.Persistence.Billing;
 using CMN;
 
 namespace Billing.Services

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using KDC.DomainModel.Billing;
+using TELBELIA.DomainModel.Billing;
 
 namespace Billing.Services
 {
