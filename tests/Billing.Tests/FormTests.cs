@@ -160,8 +160,8 @@ public class FormTests : IDisposable
             ui.OnDialog = f => { pages = string.Join("|", All<TabControl>(f).Single().TabPages.Cast<TabPage>().Select(p => p.Text)); return false; };
             DoubleClick(ui.Grid, 0, "cPA");
             Assert.Equal("PADC0000000001, 06/01/2031 - 07/31/2031", pages);
-            // The ICD-10 page goes to the system's browser, which is not here.
-            Assert.IsType<System.ComponentModel.Win32Exception>(Record.Exception(() => DoubleClick(ui.Grid, 0, "cICD")).InnerException);
+            // The ICD-10 page goes to the system's browser, which may not be here.
+            Assert.True(Opens(() => DoubleClick(ui.Grid, 0, "cICD")));
 
             ui.Check(0);
             ui.OnDialog = f => Fill(f, " claim x ");
@@ -384,7 +384,12 @@ public class FormTests : IDisposable
         });
     }
 
-    static bool Opens(Action click) => Record.Exception(click) is System.ComponentModel.Win32Exception;
+    // Handing a file, folder or page to the desktop fails where no desktop handles it; nothing else may fail.
+    static bool Opens(Action click)
+    {
+        var e = Record.Exception(click);
+        return e == null || (e.InnerException ?? e) is System.ComponentModel.Win32Exception;
+    }
 
     [Fact]
     public void CsvExportsWriteTheLoadedLines()
@@ -395,7 +400,7 @@ public class FormTests : IDisposable
         Run(ui =>
         {
             ui.Refresh(day, day.AddDays(1));
-            // Each export then hands the file or folder to the desktop, which is not here.
+            // Each export then hands the file or folder to the desktop.
             Assert.True(Opens(() => ui.Click("servicesSummaryToolStripMenuItem")));
             var summary = File.ReadAllLines(Directory.GetFiles(@"c:\kdcdata\tmp", "Summary *.csv").Single());
             Assert.StartsWith("1,DOE CS0000000001,CS0000000001,P1,T1019,U1,2,8,$40,$0,FFS,,PACS0000000001(", summary[1]);
