@@ -121,7 +121,6 @@ CREATE TABLE billing.remittance (
 );
 DROP TABLE IF EXISTS billing.remittance_detail;
 CREATE TABLE billing.remittance_detail (
-  Id INT AUTO_INCREMENT PRIMARY KEY,
   RemittanceId INT NOT NULL,
   Status INT NOT NULL,
   ControlNumber VARCHAR(50),
@@ -146,7 +145,6 @@ CREATE TABLE billing.remittance_detail (
 );
 DROP TABLE IF EXISTS kdcbilling.task;
 CREATE TABLE kdcbilling.task (
-  Id INT AUTO_INCREMENT PRIMARY KEY,
   Type INT NOT NULL,
   Sort INT NOT NULL,
   Provider VARCHAR(20),
@@ -209,8 +207,6 @@ CREATE TABLE kdcbilling.service_line (
 );
 DROP TABLE IF EXISTS kdcbilling.import_log;
 CREATE TABLE kdcbilling.import_log (
-  Id INT AUTO_INCREMENT PRIMARY KEY,
-  Type VARCHAR(20) NOT NULL,
   FromDate DATE NOT NULL,
   ToDate DATE NOT NULL,
   Time DATETIME NOT NULL
@@ -266,7 +262,6 @@ CREATE TABLE kdcbilling.pa_line (
 );
 DROP TABLE IF EXISTS kdcbilling.pa_detail;
 CREATE TABLE kdcbilling.pa_detail (
-  Id INT AUTO_INCREMENT PRIMARY KEY,
   PA VARCHAR(30) NOT NULL,
   Provider VARCHAR(20),
   CPT VARCHAR(10),
@@ -291,8 +286,7 @@ CREATE TABLE kdcbilling.member_lockin_provider (
 DROP TABLE IF EXISTS kdcbilling.billing_provider;
 CREATE TABLE kdcbilling.billing_provider (
   REF VARCHAR(20) PRIMARY KEY,
-  NPI VARCHAR(10),
-  Name VARCHAR(120)
+  NPI VARCHAR(10)
 );
 -- A member's weekly plan: Day is 0 (Sunday) to 6.
 DROP TABLE IF EXISTS kdcbilling.service_plan;

@@ -12,7 +12,6 @@ namespace Claiming
             CLAIM
         }
 
-        public int Id { get; set; }
         public Types Type { get; set; }
         public int Sort { get; set; }
         public string Provider { get; set; }

@@ -146,8 +146,10 @@ internal static class Lines
     {
         foreach (var l in lines)
         {
-            l.ItemId = ++item_;
-            Mapper.Insert(l, Adapt.Open, null);
+            var conn = Adapt.Open;
+            Mapper.Execute(conn, null, "insert into kdcbilling.service_line (ItemId, DB, Medicaid, Provider, ServiceDate, Units, ProgramType, IsActive, Paid) " +
+                "values (@item, @DB, @Medicaid, @Provider, @ServiceDate, @Units, 0, 0, @Paid)", new { item = ++item_, l.DB, l.Medicaid, l.Provider, l.ServiceDate, l.Units, l.Paid });
+            l.Id = Convert.ToInt32(Mapper.Scalar(conn, null, "select last_insert_id()"));
         }
     }
 }

@@ -82,7 +82,7 @@ namespace ServiceLine.Tests
             foreach (var i in items)
                 Mapper.Insert(i, conn_, null);
             Mapper.Execute(conn_, null, "INSERT INTO kdcbilling.member_lockin_provider VALUES (@m, '2030-01-01', 'REF1')", new { m });
-            Mapper.Execute(conn_, null, "INSERT INTO kdcbilling.billing_provider VALUES ('REF1', '1234567890', 'LOCK')");
+            Mapper.Execute(conn_, null, "INSERT INTO kdcbilling.billing_provider VALUES ('REF1', '1234567890')");
             Mapper.Execute(conn_, null, "INSERT INTO kdcbilling.service_plan VALUES (@m, @day, 'T1019', 4)", new { m, day = (int)from.DayOfWeek });
 
             var original = ServiceItemFacade.Instance.GetOriginalServices(from, to, conn_, null);

@@ -98,7 +98,6 @@ namespace TELBELIA.DomainModel.Billing
     [Table("kdcbilling.pa_line")]
     public class PAItem
     {
-        public int Id { get; set; }
         public string PA { get; set; }
         public string CPT { get; set; }
         public string Modifier { get; set; }
@@ -115,7 +114,6 @@ namespace TELBELIA.DomainModel.Billing
     [Table("kdcbilling.pa_detail")]
     public class PADetail
     {
-        public int Id { get; set; }
         public string PA { get; set; }
         public string Provider { get; set; }
         public string CPT { get; set; }
@@ -136,7 +134,6 @@ namespace TELBELIA.DomainModel.Billing
     {
         public string REF { get; set; }
         public string NPI { get; set; }
-        public string Name { get; set; }
     }
 
     public class DailyPlanItem

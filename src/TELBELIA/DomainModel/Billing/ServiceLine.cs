@@ -39,7 +39,6 @@ namespace TELBELIA.DomainModel.Billing
     public class ServiceLine : ServiceEvent
     {
         public int Id { get; set; }
-        public int ItemId { get; set; }
         public string DB { get; set; }
         public string Medicaid { get; set; }
         public string Provider { get; set; }
@@ -57,8 +56,6 @@ namespace TELBELIA.DomainModel.Billing
         public string TellusStatus { get; set; }
         public string LastEOBText { get; set; }
         public string ClaimsInfo { get; set; }
-        public DateTime? ServiceUpdate { get; set; }
-        public DateTime? RAUpdate { get; set; }
 
         public PayRate CalculatedRate { get; set; }
         public ServiceLineStatus Status { get; set; }

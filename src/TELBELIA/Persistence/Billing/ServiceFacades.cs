@@ -35,8 +35,6 @@ namespace TELBELIA.Persistence.Billing
     [Table("kdcbilling.import_log")]
     public class ImportLog
     {
-        public int Id { get; set; }
-        public string Type { get; set; }
         public DateTime FromDate { get; set; }
         public DateTime ToDate { get; set; }
         public DateTime Time { get; set; }
@@ -61,9 +59,9 @@ namespace TELBELIA.Persistence.Billing
             return log_.Where(l => l.FromDate <= from.Date && l.ToDate >= to.Date).Max(l => (DateTime?)l.Time);
         }
 
-        internal void Add(IDbConnection conn, IDbTransaction tr, string type, DateTime from, DateTime to)
+        internal void Add(IDbConnection conn, IDbTransaction tr, DateTime from, DateTime to)
         {
-            Mapper.Insert(new ImportLog { Type = type, FromDate = from.Date, ToDate = to.Date, Time = DateTime.Now }, conn, tr);
+            Mapper.Insert(new ImportLog { FromDate = from.Date, ToDate = to.Date, Time = DateTime.Now }, conn, tr);
         }
     }
 

@@ -404,7 +404,7 @@ namespace TELBELIA.Persistence.Billing
 
                 Mapper.Execute(conn, tr, "DELETE FROM kdcbilling.service_line WHERE ServiceDate BETWEEN @from AND @to AND ItemId NOT IN @ids",
                     new { from = from.Date, to = to.Date, ids = items.Select(x => x.Id).DefaultIfEmpty(0).ToList() });
-                ImportLogFacade.Instance.Add(conn, tr, "Services", from, to);
+                ImportLogFacade.Instance.Add(conn, tr, from, to);
                 tr.Commit();
             }
             catch
@@ -447,7 +447,7 @@ namespace TELBELIA.Persistence.Billing
                         "ClaimsInfo=@ClaimsInfo, RAUpdate=NOW() WHERE Id=@Id", new { l.Paid, l.TellusStatus, l.LastEOBText, l.ClaimsInfo, l.Id });
                 }
 
-                ImportLogFacade.Instance.Add(conn, tr, "RA", from, to);
+                ImportLogFacade.Instance.Add(conn, tr, from, to);
                 tr.Commit();
             }
             catch
