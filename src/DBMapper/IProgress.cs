@@ -8,8 +8,5 @@ namespace DBMapper
         void SetRange(int min, int max);
 
         void SetProgress(int value);
-
-        /// <summary>True once the user asked to cancel.</summary>
-        bool NeedToStop { get; }
     }
 }

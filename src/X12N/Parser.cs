@@ -29,7 +29,7 @@ namespace X12N
             public string ProviderId { get; set; }
             /// <summary>DTM*232, else the first service date; default(DateTime) when the claim has neither.</summary>
             public DateTime StartDate { get; set; }
-            /// <summary>DTM*233, else the last service date, else StartDate.</summary>
+            /// <summary>DTM*233, else the last service date (DTM*151 of a period), else StartDate.</summary>
             public DateTime EndDate { get; set; }
             public decimal PaidAmount { get; set; }
             public string ICN { get; set; }
@@ -79,7 +79,7 @@ namespace X12N
                 Medicaid = c.Medicaid,
                 ProviderId = c.Provider,
                 StartDate = start,
-                EndDate = c.EndDate ?? (dates.Any() ? dates.Max() : start),
+                EndDate = c.EndDate ?? (dates.Any() ? lines.Where(p => p.Date != null).Max(p => p.EndDate ?? p.Date.Value) : start),
                 PaidAmount = c.Paid ?? 0,
                 ICN = c.TrackNumber,
                 BilledAmount = c.Billed ?? 0,

@@ -60,6 +60,7 @@ namespace X12N
             public List<string> RemarkCodes { get; } = new List<string>();   // LQ*HE LQ02
 
             internal readonly List<string> LQ = new List<string>();        // every LQ as "LQ01-LQ02"
+            internal DateTime? EndDate;                                     // DTM*151
         }
 
         /// <summary>One adjustment of a CAS segment (a segment holds up to six).</summary>
@@ -152,6 +153,8 @@ namespace X12N
                         var d = Date(El(s, 2));
                         if (line != null && (El(s, 1) == "472" || El(s, 1) == "150"))
                             line.Date = line.Date ?? d;
+                        else if (line != null && El(s, 1) == "151")
+                            line.EndDate = d;
                         else if (claim != null && El(s, 1) == "232")
                             claim.StartDate = d;
                         else if (claim != null && El(s, 1) == "233")

@@ -104,6 +104,10 @@ namespace X12N.Tests
             Assert.Equal(new object[] { "Denied", "CO-29-50", null, "1234567890" },
                 new object[] { claims[1].ClaimStatus.ToString(), string.Join("; ", claims[1].ClaimAdjustmentValues), claims[1].ProcedureCode, claims[1].ProviderId });
             Assert.Equal(new DateTime(2024, 3, 5), claims[2].EndDate);
+            // Without DTM*233 a line's service period ends the claim at its DTM*151.
+            var period = new Parser(Era.Replace("DTM*232*20240305~SVC*HC:T1019*100*90~", "SVC*HC:T1019*100*90~DTM*150*20240305~DTM*151*20240309~"));
+            period.Parse();
+            Assert.Equal(new DateTime(2024, 3, 9), period.RAList.Transactions.Single().Claims[2].EndDate);
 
             Assert.False(new Parser(Eligibility).Parse());
         }
