@@ -41,9 +41,9 @@ namespace TELBELIA.DomainModel.Billing
         /// </summary>
         internal static bool InsertUpdate(string table, object item, IDbConnection conn, IDbTransaction tr, ref string errorMessage)
         {
-            var cols = item.GetType().GetProperties().Where(p => p.CanWrite).Select(p => p.Name).ToList();
-            var sql = $"insert into {table} ({string.Join(",", cols)}) values ({string.Join(",", cols.Select(c => "@" + c))})"
-                + " on duplicate key update " + string.Join(",", cols.Select(c => $"{c}=values({c})"));
+            var cols = Mapper.Columns(item.GetType());
+            var sql = $"insert into {table} ({string.Join(",", cols.Select(Mapper.Quoted))}) values ({string.Join(",", cols.Select(c => "@" + c.Name))})"
+                + " on duplicate key update " + string.Join(",", cols.Select(c => $"{Mapper.Quoted(c)}=values({Mapper.Quoted(c)})"));
             try
             {
                 Mapper.Execute(conn, tr, sql, item);
