@@ -16,7 +16,7 @@ namespace X12N
         public decimal? UnitsBilled { get; set; }
         public decimal? Billed { get; set; }
         public decimal? TotalPaid { get; set; }
-        /// <summary>PAID, DENY, VOID or PEND; null on the further lines of a claim.</summary>
+        /// <summary>PAID, DENIED, VOID or PEND; the further lines of a claim take their claim's status.</summary>
         public string Status { get; set; }
         public string PAuthNo { get; set; }
         /// <summary>ICN of the claim this line adjusts or voids.</summary>

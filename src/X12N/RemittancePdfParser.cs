@@ -21,7 +21,9 @@ namespace X12N
     // STATUS 87, PA NUMBER 93, ADJUSTED 105, RSN 120, EOBS 125, REMARKS 145. Values are left
     // aligned, and a word belongs to the column that starts at or left of it (one column of
     // slack for rounding). A claim line is a row whose first word is an all-digit ICN at column 0.
-    // STATUS is blank on the further lines of a claim with several lines; EOBS and REMARKS hold
+    // STATUS is PAID, DENY, VOID or PEND, and DENY is read as DENIED, the status the program
+    // tests for. It is blank on the further lines of a claim with several lines, which share the
+    // claim's ICN and take the status of the line before them; EOBS and REMARKS hold
     // codes separated by spaces; amounts may carry a sign and thousands commas. Every page with
     // claim lines repeats the header row, as the strategy's scale comes from it.
     public class RemittancePdfParser
@@ -69,7 +71,12 @@ namespace X12N
                     else if (words[0].Value == "ICN" && words.Any(w => w.Value == "MEMBER"))
                         offset = words[0].Key;
                     else if (IsIcn(words[0].Value) && words[0].Key <= offset + 1)
-                        Claims.Add(ToClaim(words, offset, provider));
+                    {
+                        var claim = ToClaim(words, offset, provider);
+                        if (string.IsNullOrEmpty(claim.Status))
+                            claim.Status = Claims.LastOrDefault(c => c.ICN == claim.ICN)?.Status;
+                        Claims.Add(claim);
+                    }
                     IssueDate = IssueDate ?? FindIssueDate(text);
                 }
             }
@@ -99,7 +106,7 @@ namespace X12N
                 UnitsBilled = ToAmount(Cell("UNITS")),
                 Billed = ToAmount(Cell("BILLED")),
                 TotalPaid = ToAmount(Cell("PAID")),
-                Status = Cell("STATUS"),
+                Status = Cell("STATUS") == "DENY" ? "DENIED" : Cell("STATUS"),
                 PAuthNo = Cell("PA"),
                 Adjusted = Cell("ADJUSTED"),
                 AdjustmentReason = Cell("RSN"),

@@ -308,10 +308,15 @@ public class FormTests : IDisposable
             var pdf = Pdf("MEDICAID REMITTANCE ADVICE                    ISSUE DATE 03/16/2031", "PROVIDER P1 HOME CARE",
                 Row("ICN", "MEMBER", "PATIENT NUMBER", "FROM DATE", "PROC", "M1", "UNITS", "BILLED", "PAID", "STATUS", "PA NUMBER", "ADJUSTED", "RSN", "EOBS", "REMARKS"),
                 Row("2031075000002", "RM0000000002", "A9_F840", "03/02/2031", "T1019", "U1", "8", "100.00", "80.00", "PAID", "PA1", null, null, "00242"),
+                Row("2031075000002", "RM0000000002", "A9_F840", "03/03/2031", "T1019", "U1", "2", "25.00", "20.50"),
+                Row("2031075000004", "RM0000000002", "A9_F840", "03/04/2031", "T1019", "U1", "8", "100.00", "0.00", "DENY", null, null, null, "00242"),
                 "EOB CODE DESCRIPTIONS", "00242 SERVICE NOT COVERED");
             ui.Files.Enqueue(pdf);
             ui.Click("remittanceAdvicePDFToolStripMenuItem");
             Assert.Equal("Import Complete", ui.Messages.Last());
+            // The claim's further line counts in the header; the denied line is saved as DENIED.
+            Assert.Equal(new object[] { 100.5m, 2 }, new object[] { Scalar("select Paid from kdcbilling.ra order by Id desc limit 1"), Scalar("select PaidCount from kdcbilling.ra order by Id desc limit 1") });
+            Assert.Equal("DENIED", Scalar("select Status from kdcbilling.ra_line where ICN = 2031075000004"));
             Assert.Equal("F840", Scalar("select ICD from kdcbilling.ra_line where ICN = 2031075000002"));
             Assert.Equal("SERVICE NOT COVERED", Scalar("select Description from kdcbilling.ra_error where Code = '00242'"));
 

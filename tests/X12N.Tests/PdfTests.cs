@@ -41,7 +41,8 @@ namespace X12N.Tests
                     "PROVIDER 01234567 HOME CARE",
                     Header,
                     Row("2024075000001", "AB12345C", "A123_F840", "03/01/2024", "T1019", "U1", "8", "100.00", "80.00", "PAID", "PA1234", null, null, "00242 00401", "N130"),
-                    Row("2024075000002", "AB12345C", "A123_F840", "03/02/2024", "T1019", "U1", "8", "100.00", "80.00"),
+                    Row("2024075000001", "AB12345C", "A123_F840", "03/02/2024", "T1019", "U1", "8", "100.00", "80.00"),
+                    Row("2024075000002", "AB12345C", "A123_F840", "03/03/2024", "T1019", "U1", "8", "100.00", "0.00", "DENY"),
                 },
                 new[]
                 {
@@ -97,14 +98,14 @@ namespace X12N.Tests
             ra.Parse();
             Assert.Equal(2, texts.Count);
             Assert.Equal(new DateTime(2024, 3, 15), ra.IssueDate);
-            Assert.Equal(3, ra.Claims.Count);
+            Assert.Equal(4, ra.Claims.Count);
             var c = ra.Claims[0];
             Assert.Equal(new object[] { "2024075000001", "AB12345C", "A123_F840", new DateTime(2024, 3, 1), "T1019", "U1", 8m, 100m, 80m, "PAID", "PA1234", null, "01234567", "00242,00401", "N130" },
                 new object[] { c.ICN, c.MemberId, c.PatientNumber, c.FromDTE, c.Proc, c.M1, c.UnitsBilled, c.Billed, c.TotalPaid, c.Status, c.PAuthNo, c.Adjusted, c.Provider, string.Join(",", c.EOBS), string.Join(",", c.Remarks) });
-            // A further line of the claim has no status (the form gives it the one before).
-            Assert.Null(ra.Claims[1].Status);
+            // A further line of the claim takes its claim's status; a denied line reads as DENIED.
+            Assert.Equal(new[] { "PAID", "DENIED" }, new[] { ra.Claims[1].Status, ra.Claims[2].Status });
             Assert.Empty(ra.Claims[1].EOBS);
-            var v = ra.Claims[2];
+            var v = ra.Claims[3];
             Assert.Equal(new object[] { "B456", null, 1050m, -50m, "VOID", "2024060000009", "A1", "07654321", "00242" },
                 new object[] { v.PatientNumber, v.M1, v.Billed, v.TotalPaid, v.Status, v.Adjusted, v.AdjustmentReason, v.Provider, string.Join(",", v.EOBS) });
             Assert.Equal(new Dictionary<string, string> { { "00242", "SERVICE NOT COVERED" }, { "00401", "UNITS EXCEED LIMIT" } }, ra.Errors);
@@ -128,10 +129,10 @@ namespace X12N.Tests
             Trace.Listeners.Remove(listener);
             var log = w.ToString();
             Assert.Contains("page 1: issue date 03/15/2024", log);
-            Assert.Contains("ICN 2024075000002 MEMBER AB12345C STATUS (none) AMOUNTS 100.00 80.00", log);
+            Assert.Contains("ICN 2024075000001 MEMBER AB12345C STATUS (none) AMOUNTS 100.00 80.00", log);
             Assert.Contains("ICN 2024075000003 MEMBER CD67890E STATUS VOID AMOUNTS 1,050.00 -50.00", log);
             Assert.Contains("page 2: EOB 00401", log);
-            Assert.Contains("2 pages, 3 claim lines", log);
+            Assert.Contains("2 pages, 4 claim lines", log);
         }
 
         [Fact]
