@@ -503,9 +503,12 @@ public class FormTests : IDisposable
         Credential("PWLOGIN", "PW1");
         Run(ui =>
         {
-            // The report is built, then its preview asks for a printer, which is not here.
+            // The report is built, then previewed on the default printer's page; with no printer set up, asking for the page throws.
             ui.Get<ToolStripMenuItem>("showVisitsCountToolStripMenuItem").Checked = true;
-            Assert.IsType<System.Drawing.Printing.InvalidPrinterException>(Record.Exception(() => ui.Click("monthlyStatisticsReportToolStripMenuItem")));
+            Form preview = null;
+            ui.OnDialog = f => { preview = f; return false; };
+            var e = Record.Exception(() => ui.Click("monthlyStatisticsReportToolStripMenuItem"));
+            Assert.True(e == null ? preview is PrintPreviewDialog : e is System.Drawing.Printing.InvalidPrinterException, e?.ToString());
 
             ui.Click("button38");
             var passwords = Application.OpenForms.Cast<Form>().Single(f => f.Text == "MMIS passwords");
