@@ -219,10 +219,10 @@ namespace Billing
                 if (openFile.FileNames.Length > 0)
                 {
                     int i = 1;
-                    // Only names ending in lowercase ".pdf" are imported. Each file is parsed and
-                    // saved on its own, so an earlier file stays saved even if a later one fails.
+                    // Only names ending in ".pdf", in any letter case, are imported. Each file is parsed
+                    // and saved on its own, so an earlier file stays saved even if a later one fails.
                     foreach (var file in openFile.FileNames)
-                        if (file.EndsWith(".pdf"))
+                        if (file.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase))
                         {
                             List<string> texts = new List<string>();
                             ProgressForm f = new ProgressForm();

@@ -99,6 +99,7 @@ namespace Billing
         private void resetAllToolStripMenuItem_Click(object sender, EventArgs e)
         {
             PAProviderFacade.Reset();
+            RAErrorFacade.Instance.Reset();
         }
 
         private void resetRemittanceErrorsToolStripMenuItem_Click(object sender, EventArgs e)
@@ -214,12 +215,20 @@ namespace Billing
             }
             catch (Exception ex)
             {
+                progress.Stop();
                 MessageBox.Show("Can't load original services\n" + ex.Message);
                 return;
             }
             // The import gets the progress form opened for the load, and the form is stopped only
-            // after the import finishes; ChangeDate then reloads the screen for the period.
-            ServiceLineFacade.Instance.ImportServicesData(origData, from, to, conn, progress);
+            // after the import finishes or fails; ChangeDate then reloads the screen for the period.
+            try
+            {
+                ServiceLineFacade.Instance.ImportServicesData(origData, from, to, conn, progress);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message);
+            }
 
             progress.Stop();
 
@@ -410,10 +419,9 @@ namespace Billing
                     foreach (var fileName in openFile.FileNames)
                     {
 
-                        // Only names ending in lowercase ".pdf" are parsed; EndsWith here is
-                        // case-sensitive, so "X.PDF" is skipped silently while the counter still
+                        // Only names ending in ".pdf", in any letter case, are parsed; the counter
                         // counts only the files that are parsed.
-                        if (fileName.EndsWith(".pdf"))
+                        if (fileName.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase))
                         {
 
                             List<string> pdfText = new List<string>();

@@ -172,10 +172,25 @@ namespace Billing
             gvServices.RefreshEdit();
         }
 
+        /// <summary>
+        /// Drops the tasks of providers with no stored MMIS login and names those providers, so
+        /// the tasks of the other providers are still created.
+        /// </summary>
+        private static void RemoveTasksWithoutCredentials(List<Task> tasks, List<MMISCredential> mmisPasswords)
+        {
+            var missing = tasks.Where(t => !mmisPasswords.Any(f => f.ProviderId == t.Provider)).ToList();
+            if (missing.Any())
+            {
+                MessageBox.Show("MMIS credentials not found for provider " + string.Join(", ", missing.Select(t => t.Provider)));
+                tasks.RemoveAll(missing.Contains);
+            }
+        }
+
         private void voidCheckedServiceLinesToolStripMenuItem_Click(object sender, EventArgs e)
         {
             var mmisPasswords = Engine.GetMMISPasswords(ConnectConfig.ConnectToCloud);
             var tasks = linePanel.CreateCheckedLinesViewTask();
+            RemoveTasksWithoutCredentials(tasks, mmisPasswords);
             tasks.ForEach(t =>
             {
                 t.Type = TaskType.Void;
@@ -202,6 +217,7 @@ namespace Billing
         {
             var mmisPasswords = Engine.GetMMISPasswords(ConnectConfig.ConnectToCloud);
             var tasks = linePanel.CreateCheckedLinesViewTask();
+            RemoveTasksWithoutCredentials(tasks, mmisPasswords);
             tasks.ForEach(t =>
             {
                 t.Type = TaskType.View;
@@ -234,6 +250,7 @@ namespace Billing
         {
             var mmisPasswords = Engine.GetMMISPasswords(ConnectConfig.ConnectToCloud);
             var tasks = linePanel.CreateCheckedLinesViewTask();
+            RemoveTasksWithoutCredentials(tasks, mmisPasswords);
             tasks.ForEach(t =>
             {
                 t.Type = TaskType.View;
@@ -290,6 +307,7 @@ namespace Billing
                 }
             }
 
+            RemoveTasksWithoutCredentials(tasks, mmisPasswords);
             tasks.ForEach(t => {
                 t.Type = TaskType.GetPaInfo;
                 t.Header = new[] { "Username", "Password", "Medicaid", "StartDate", "EndDate" };
@@ -298,10 +316,10 @@ namespace Billing
                 List<string> clients = t.Lines.Select(l => l.Medicaid).Distinct().ToList();
                 if (!string.IsNullOrEmpty(tePaMedicaid.Text))
                 {
-                    clients.AddRange(tePaMedicaid.Text.Trim().Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries));
+                    clients.AddRange(tePaMedicaid.Text.Trim().Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim()).Where(x => x != ""));
                 }
 
-                foreach (var client in clients)
+                foreach (var client in clients.Distinct())
                 {
                     var record = new List<string>
                     {

@@ -32,14 +32,14 @@ namespace Billing
                 });
             }
 
+            RemoveTasksWithoutCredentials(tasks, mmis);
             foreach (var task in tasks)
             {     
                 task.Type = TaskType.New;
                 // The header order must match the order of the rec.Add calls below, one column per
                 // field, 19 in all. Adding, removing or moving a column means changing both.
                 task.Header = new[] { "Username", "Password", "Medicaid", "ServiceDate", "PA", "LastName", "FirstName", "ToBill", "RefNumber", "Provider", "RenProvider", "RefProvider", "DOB", "Modifier", "CPT", "Sex", "ICD", "Units", "Place" };
-                // Null when no login is stored for this provider, and then reading password.Login
-                // on the first record throws, before any task has been created or started.
+                // Every task left has a stored login for its provider.
                 var password = mmis.FirstOrDefault(f => f.ProviderId == task.Provider);
                 task.Records = new List<List<string>>();
                 foreach (var line in task.Lines)
@@ -99,6 +99,7 @@ namespace Billing
                 });
             }
 
+            RemoveTasksWithoutCredentials(tasks, mmis);
             foreach (var task in tasks)
             {                
                 task.Type = TaskType.Adjust;
@@ -111,7 +112,7 @@ namespace Billing
                 {
                     var rec = new List<string>();
                     // Same rule as for new claims: the credentials appear only on a task's first
-                    // record, and a missing login for the provider throws here.
+                    // record.
                     rec.Add(task.Records.Any() ? "" : password.Login);
                     rec.Add(task.Records.Any() ? "" : password.Password);
                     rec.Add(line.Eligibility.Member);

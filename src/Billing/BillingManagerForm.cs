@@ -539,6 +539,8 @@ namespace Billing
                             MessageBox.Show("Unknown Error");
                         }
                     }
+
+                    form.Stop();
                 }
             }
         }

@@ -12,12 +12,13 @@ namespace Billing
 
         public static void Adjust(string username, string password, ulong icn, float amount)
         {
-            var args = string.Format("'{0}\\mmisrobot.js' --harmony -username {1} -password {2} -adjust {3} -amount {4}", nodePath, QuoteArgument(username), QuoteArgument(password), icn, amount);
+            var args = string.Format("{0} --harmony -username {1} -password {2} -adjust {3} -amount {4}", QuoteArgument(nodePath + "\\mmisrobot.js"), QuoteArgument(username), QuoteArgument(password), icn, amount);
             var p = new Process();
             p.StartInfo.FileName = "node.exe";
             p.StartInfo.WorkingDirectory = nodePath;
             p.StartInfo.Arguments = args;
             p.Start();
+            p.Dispose();
         }
 
         /// <summary>

@@ -584,6 +584,7 @@ namespace Billing
                 }
 
                 form.ShowDialog();
+                form.Dispose();
             }
         }
 
@@ -664,11 +665,16 @@ namespace Billing
                     var x = rects[i].X + (rects[i].Width - measure.Width) / 2;
 
                     g.DrawString(text, unitFont, textPen.Brush, new System.Drawing.RectangleF(x, y, measure.Width, measure.Height));
+                    backPen.Dispose();
+                    textPen.Dispose();
 
                     // Separator lines go only between strips, not before the first one.
                     if (i > 0)
                     {
-                        g.DrawLine(new System.Drawing.Pen(System.Drawing.Brushes.Gray, 0.01f), rects[i].X, rects[i].Y, rects[i].X, rects[i].Bottom);
+                        using (var separator = new System.Drawing.Pen(System.Drawing.Brushes.Gray, 0.01f))
+                        {
+                            g.DrawLine(separator, rects[i].X, rects[i].Y, rects[i].X, rects[i].Bottom);
+                        }
                     }
 
                 }
@@ -1243,12 +1249,13 @@ namespace Billing
                     }
 
                     // Lines with no paid ICN are removed before the package is created, so they
-                    // are neither sent nor relabelled.
+                    // are neither sent nor relabelled; with none left no package is created.
                     foreach (var k in lines.Where(x => x.Value.LastPaidICN == null).Select(x => x.Key).ToList())
                     {
                         lines.Remove(k);
                     }
 
+                    if (lines.Any())
                     {
                         tcnC4C5 = Claiming.ClaimPackage.Create(type == ClaimType.ADJUSTMENT ? Claiming.ClaimPackage.Types.ADJUST : Claiming.ClaimPackage.Types.VOID);
                         tasks.Add(Engine.Prepare837p(lines.Select(l => l.Value).ToArray(), tcnC4C5, type, force: false, delayBilling: false));
@@ -1419,7 +1426,7 @@ namespace Billing
                 {
                     var ral = RALineFacade.Instance.GetByLines(CMN.Adapt.Open, keys);
 
-                    var added = CheckedLines.Values.SelectMany(l => l.RecentRALines);
+                    var added = lines.Values.SelectMany(l => l.RecentRALines);
 
                     var ra = ral.Union(added).ToList();
                     ra.RemoveAll(x => !x.IsPaid);
@@ -1427,6 +1434,11 @@ namespace Billing
                     foreach (var pair in ra.GroupBy(l => l.Provider))
                     {
                         var credi = lst.FirstOrDefault(f => f.ProviderId == pair.Key);
+                        if (credi == null)
+                        {
+                            MessageBox.Show($"MMIS credentials not found for provider {pair.Key}");
+                            continue;
+                        }
 
                         string[] headers = new string[] { "Username", "Password", "ICN", "Amount" };
                         var rows = new List<List<string>>();

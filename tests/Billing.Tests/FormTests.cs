@@ -185,8 +185,14 @@ public class FormTests : IDisposable
         var day = new DateTime(2031, 8, 4);
         var billable = Line("CL0000000001", day);
         var paid = Line("CL0000000002", day, paid: 10);
+        Line("CL0000000005", day, "P5", paid: 20);     // P5 has no stored login
         Sql("insert into kdcbilling.ra_line (RemittanceId, Status, Medicaid, ICN, Provider, Charged, Paid, Units, ServiceDate) " +
-            "values (1, 'PAID', 'CL0000000002', 2031000000077, 'P1', 20, 10, 4, @day)", new { day });
+            "values (1, 'PAID', 'CL0000000002', 2031000000077, 'P1', 20, 10, 4, @day), (1, 'PAID', 'CL0000000005', 2031000000079, 'P5', 20, 20, 4, @day)", new { day });
+        // A recent RA line that pays nothing: the line stays billable.
+        Sql("insert into kdcbilling.ra (Id, RADate, Paid, PaidCount, Charged, ChargedCount) values (9100, @today, 0, 1, 20, 1); " +
+            "insert into kdcbilling.ra_line (RemittanceId, Status, Medicaid, ICN, Provider, Charged, Paid, Units, ServiceDate) " +
+            "values (9100, 'PAID', 'CL0000000001', 2031000000078, 'P1', 20, 0, 4, @day)", new { today = DateTime.Today, day });
+        Line("CL0000000004", day, paid: 20);     // paid, but no RA line gives its ICN
         Credential("TPID000000", "P0");
         Credential("NODE1", "P1");
         Run(ui =>
@@ -214,11 +220,20 @@ public class FormTests : IDisposable
             ui.Click("btnStatusFilter");
             ui.Get<CheckBox>("chkWithoutPaid").Checked = true;     // paid lines too
             ui.Click("btnRefresh");
+            var packages = Scalar("select count(*) from kdcbilling.claim_package");
+            ui.Check(ui.RowOf("CL0000000004"));
+            ui.Click("btnAdjustClaim");
+            Assert.Equal(packages, Scalar("select count(*) from kdcbilling.claim_package"));
+            ui.Grid["cCheck", ui.RowOf("CL0000000004")].Value = false;
             ui.Check(ui.RowOf("CL0000000002"));
             ui.Click("btnAdjustClaim");
             Assert.Matches("^ADJUST[0-9]+$", Label(paid));
             Assert.Contains("REF*F8*2031000000077~", File.ReadAllText(Directory.GetFiles("c:\\kdcdata\\x12", "837P-" + Label(paid) + ".txt").Single()));
+            // CL0000000001 is not adjustable: its recent RA line is left out.
+            ui.Check(ui.RowOf("CL0000000001"), ui.RowOf("CL0000000005"));
             ui.Click("adjustSelectedLineToolStripMenuItem");     // the same adjustment as a node robot task file
+            Assert.Equal("MMIS credentials not found for provider P5", ui.Messages.Last());
+            ui.Grid["cCheck", ui.RowOf("CL0000000005")].Value = false;
             var task = Directory.GetDirectories(".").Single(d => Path.GetFileName(d).StartsWith(@"c:\kdcdata\nodetask\adjust-"));
             Assert.Equal(new[] { "Username,Password,ICN,Amount", "NODE1,pw,2031000000077,20" }, File.ReadAllLines(Path.Combine(task, "task.csv")));
             ui.Click("btnVoidCheckedLines");
@@ -241,13 +256,15 @@ public class FormTests : IDisposable
         var day = new DateTime(2031, 9, 2);
         Line("RT0000000001", day, "P7");
         Line("RT0000000002", day, "P7", paid: 20);
-        Sql("insert into kdcbilling.eligibility (member, date, eligible, LastName, FirstName, DOB, Sex) values ('RT0000000001', '2031-01-01', 1, 'DOE', 'JANE', '1980-01-02', 'F')");
+        Line("RT0000000003", day, "P8");         // no stored login: named, and the others go on
+        Sql("insert into kdcbilling.eligibility (member, date, eligible, LastName, FirstName, DOB, Sex) values ('RT0000000001', '2031-01-01', 1, 'DOE', 'JANE', '1980-01-02', 'F'), " +
+            "('RT0000000003', '2031-01-01', 1, 'DOE', 'JOHN', '1980-01-02', 'M')");
         Credential("LOGIN7", "P7");
         Run(ui =>
         {
             Sql("delete from billing_cloud.billing__tasks");
             ui.Refresh(day, day);
-            ui.Check(0, 1);
+            ui.Check(0, 1, 2);
             ui.Click("sendNewClaimToolStripMenuItem");       // only lines with eligibility and a diagnosis
             ui.Click("adjustClaimToolStripMenuItem");
             ui.Click("voidCheckedServiceLinesToolStripMenuItem");
@@ -256,7 +273,7 @@ public class FormTests : IDisposable
             ui.Get<TextBox>("tePaMedicaid").Text = "XX0000000009";
             ui.Click("button39");
             ui.Click("pATestToolStripMenuItem");
-            Assert.Equal("PA Test started: 1", ui.Messages.Single());
+            Assert.Equal(Enumerable.Repeat("MMIS credentials not found for provider P8", 7).Concat(new[] { "PA Test started: 1" }), ui.Messages);
             var d = "09/02/2031";
             var pa = $"{ui.Get<DateTimePicker>("dtpLoadPAFrom").Value:MM/dd/yyyy},{ui.Get<DateTimePicker>("dtpLoadPATo").Value:MM/dd/yyyy}";
             var h = "Username,Password,Medicaid,ServiceDate,PA,LastName,FirstName,ToBill,RefNumber,Provider,RenProvider,RefProvider,DOB,Modifier,CPT,Sex,ICD,Units,Place";
