@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 
 namespace RepTable
 {
@@ -162,7 +163,7 @@ namespace RepTable
             {
                 foreach (string kv in style.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
                 {
-                    string[] kvs = kv.Split(new char[] { ':' });
+                    string[] kvs = kv.Trim().Split(new char[] { ':' });
                     if (!values_.ContainsKey(kvs[0])) values_[kvs[0]] = kvs[1];
                 }
             }
@@ -218,7 +219,7 @@ namespace RepTable
             get
             {
                 float fontSize = 10;
-                if (values_.ContainsKey("fontSize")) fontSize = Convert.ToSingle(values_["fontSize"]);
+                if (values_.ContainsKey("fontSize")) fontSize = Convert.ToSingle(values_["fontSize"], CultureInfo.InvariantCulture);
                 return fontSize;
             }
         }

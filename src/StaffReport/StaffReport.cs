@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 
 namespace StaffReport
 {
@@ -81,9 +82,9 @@ namespace StaffReport
                     sz = "max";
                     break;
             }
-            // Goes through ApplyStyle, which never overwrites an existing key, so setting a policy
-            // already set has no effect.
-            ApplyStyle(string.Format("{0}:{1}", key, sz));
+            // Set directly, as ApplyStyle never overwrites an existing key; a new policy replaces
+            // one already set.
+            values_[key] = sz;
         }
 
         public SizePolicy WidthPolicy
@@ -138,7 +139,7 @@ namespace StaffReport
             {
                 foreach (string kv in style.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
                 {
-                    string[] kvs = kv.Split(new char[] { ':' });
+                    string[] kvs = kv.Trim().Split(new char[] { ':' });
                     if (!values_.ContainsKey(kvs[0])) values_[kvs[0]] = kvs[1];
                 }
             }
@@ -198,9 +199,9 @@ namespace StaffReport
             get
             {
                 float fontSize = 10;
-                // Parsed with the current culture, so the decimal separator depends on the thread
-                // culture; non-numeric text throws FormatException.
-                if (values_.ContainsKey("fontSize")) fontSize = Convert.ToSingle(values_["fontSize"]);
+                // Parsed with the invariant culture, so the decimal separator is always '.';
+                // non-numeric text throws FormatException.
+                if (values_.ContainsKey("fontSize")) fontSize = Convert.ToSingle(values_["fontSize"], CultureInfo.InvariantCulture);
                 return fontSize;
             }
         }
@@ -241,7 +242,11 @@ namespace StaffReport
             {
                 w = Style.Size.Width;
             }
-            float tw = g.MeasureString(text_, Font).Width;
+            float tw;
+            using (var font = Font)
+            {
+                tw = g.MeasureString(text_, font).Width;
+            }
             if (tw > w) w = tw;
 
             return w;
@@ -283,7 +288,11 @@ namespace StaffReport
         /// </summary>
         public override float RealHeight(Graphics g, float w)
         {
-            float h = g.MeasureString(text_, Font, new SizeF(w, 100)).Height;
+            float h;
+            using (var font = Font)
+            {
+                h = g.MeasureString(text_, font, new SizeF(w, 100)).Height;
+            }
             return h;
         }
 
@@ -295,7 +304,11 @@ namespace StaffReport
             float y = RealTop(g);
 
             RectangleF rect = new RectangleF(x, y, w, h);
-            g.DrawString(text_, Font, Brushes.Black, rect, Style.Format);
+            using (var font = Font)
+            using (var format = RealStyle.Format)
+            {
+                g.DrawString(text_, font, Brushes.Black, rect, format);
+            }
 
         }
     }
@@ -333,7 +346,10 @@ namespace StaffReport
         {
             Style s = Style;
             string _t = "v";
-            return g.MeasureString(_t, Font).Height;
+            using (var font = Font)
+            {
+                return g.MeasureString(_t, font).Height;
+            }
         }
         public override void Print(Graphics g)
         {
@@ -345,14 +361,24 @@ namespace StaffReport
             RectangleF rect = new RectangleF(x, y, w, h);
 
 
-            g.DrawRectangle(new Pen(Brushes.Black, 0.01f), x, y, w, h);            
-            if (val_) g.DrawString("v", Font, Brushes.Black, rect, Style.Format);
+            using (var pen = new Pen(Brushes.Black, 0.01f))
+            {
+                g.DrawRectangle(pen, x, y, w, h);
+            }
+            if (val_)
+            {
+                using (var font = Font)
+                using (var format = Style.Format)
+                {
+                    g.DrawString("v", font, Brushes.Black, rect, format);
+                }
+            }
 
         }
     }
 
     /// <summary>
-    /// A grid cell; its effective style is its own, then the table's default column, row and column
+    /// A grid cell; its effective style is its own, then the table's default cell, row and column
     /// styles, then the parent table's style, with earlier ones taking precedence.
     /// </summary>
     public abstract class Cell
@@ -396,7 +422,7 @@ namespace StaffReport
                 Style s = new Style(style_);
                 if (parent_ != null)
                 {
-                    s.ApplyStyle(parent_.DefaultColumnStyle);
+                    s.ApplyStyle(parent_.DefaultCellStyle);
                     s.ApplyStyle(parent_.RowStyle(row_));
                     s.ApplyStyle(parent_.ColumnStyle(col_));
                     s.ApplyStyle(parent_.RealStyle);
@@ -633,14 +659,15 @@ namespace StaffReport
         /// Splits the width evenly among non-fixed columns, then widens spanned columns that are
         /// too narrow for a cell's minimum, taking the excess evenly from the other non-fixed
         /// columns. Example: width 300, columns fixed 100 plus two auto gives 100 each; a cell
-        /// needing 130 in one auto column gives 130 and 70. Widths are appended, so a second call
-        /// on the same table leaves stale entries after the first ColumnCount.
+        /// needing 130 in one auto column gives 130 and 70. Widths from an earlier call are
+        /// cleared first.
         /// </summary>
         public void CalculateWidth(Graphics g, float w)
         {
             float avWidth = w;
             float varCount = 0;
 
+            columnsWidth_.Clear();
             for (int c = 0; c < ColumnCount; c++)
             {
                 Style s = ColumnStyle(c);
@@ -727,6 +754,8 @@ namespace StaffReport
                 {
                     ww += columnsWidth_[c];
                 }
+                var table = cell as Table;
+                if (table != null) table.CalculateWidth(g, ww);
                 wh = cell.RealHeight(g, ww) / cell.RowSpan;
 
                 for (int rn = cell.Row; rn < cell.Row + cell.RowSpan; rn++)
@@ -740,7 +769,7 @@ namespace StaffReport
 
         public override void Print(Graphics g)
         {
-            // Only the root computes layout; nested tables rely on layout already present.
+            // Only the root computes layout; nested tables are laid out by their parent's.
             if (parent_ == null)
             {
                 CalculateWidth(g, Style.Size.Width);
@@ -750,7 +779,10 @@ namespace StaffReport
             float x = RealLeft(g);
             float y = RealTop(g);
 
-            g.DrawRectangle(new Pen(Brushes.Black, 0.01f), x, y, w, h);
+            using (var pen = new Pen(Brushes.Black, 0.01f))
+            {
+                g.DrawRectangle(pen, x, y, w, h);
+            }
 
             foreach (Cell cell in cells_.Values)
             {

@@ -22,7 +22,7 @@ namespace Print.Tests
             Assert.Equal(14, s.FontSize);
             s.WidthPolicy = SR.Style.SizePolicy.Fixed;
             s.WidthPolicy = SR.Style.SizePolicy.Auto;
-            Assert.Equal(SR.Style.SizePolicy.Fixed, s.WidthPolicy);
+            Assert.Equal(SR.Style.SizePolicy.Auto, s.WidthPolicy);
             Assert.Equal(SR.Style.SizePolicy.Auto, new SR.Style("wpolicy:wide").WidthPolicy);
             Assert.Throws<IndexOutOfRangeException>(() => new SR.Style("bold"));
 
@@ -36,6 +36,22 @@ namespace Print.Tests
             Assert.Equal(14, t.Add("x", 1, 1).RealStyle.FontSize);
             Assert.Equal("Arial", t.Cell(1, 1).RealStyle.FontFamilyName);
             Assert.Equal(9, t.Add("y", "fontSize:9", 1, 2).RealStyle.FontSize);
+            // The default cell style applies, and the default column style does not beat a row's.
+            t.DefaultCellStyle.ApplyStyle("align:far");
+            t.DefaultColumnStyle.ApplyStyle("fontSize:11");
+            Assert.Equal(StringAlignment.Far, t.Cell(1, 1).RealStyle.Format.Alignment);
+            Assert.Equal(14, t.Cell(1, 1).RealStyle.FontSize);
+
+            // Print aligns by the effective style, here the column's: nothing on the left half.
+            var bmp = new Bitmap(210, 30);
+            var p = new SR.Table();
+            p.Style.Size = new SizeF(200, 0);
+            p.ColumnStyle(0).ApplyStyle("align:far");
+            p.Add("x", 0, 0);
+            using (var pg = Graphics.FromImage(bmp)) p.Print(pg);
+            var inked = from x in Enumerable.Range(2, 196) from y in Enumerable.Range(2, (int)p.RowHeight(0) - 3)
+                        where bmp.GetPixel(x, y).A > 0 select x;
+            Assert.True(inked.Min() > 100);
         }
 
         private static SR.Table Grid()
@@ -78,6 +94,14 @@ namespace Print.Tests
             t = Grid();
             Wide(t, 1, 2, 260);
             Assert.Equal(new[] { 100f, 130f, 130f }, Widths(t));
+            // A nested table is laid out with its parent, in the width of its column.
+            t = Grid();
+            var n = new SR.Table(t, 1, 1);
+            n.Add("n", 0, 0);
+            n.Add("m", 0, 1);
+            Assert.Equal(new[] { 100f, 100f, 100f }, Widths(t));
+            Assert.Equal(new[] { 50f, 50f }, new[] { n.ColumnWidth(0), n.ColumnWidth(1) });
+            t.Print(g_);
         }
 
         [Fact]
