@@ -572,12 +572,12 @@ namespace Print1
 			box.outerBorderWidth_ = 0.01f;
 			res.Add(box);
 			PreparedPrint.Text black = new PreparedPrint.Text((checked_ ? symbol_ : ' ').ToString(), Style);
-			black.Format.Alignment = StringAlignment.Center;
+			black.Format.Alignment = StringAlignment.Near;
 			black.ZOrder = ZOrder;
 			var r0 = DrawedRectangle(gr);
 			var r1 = Size(gr);
-			// The rectangle is square, sized from the glyph height. Shifting by half of (height −
-			// width) moves the narrower glyph toward the middle.
+			// The rectangle is square, sized from the glyph height. Shifting the near-aligned
+			// glyph by half of (height − width) moves the narrower glyph to the middle.
 			r0.X += (r1.Height - r1.Width) / 2;
 			black.Rectangle = r0;
 			res.Add(black);

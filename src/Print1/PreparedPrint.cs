@@ -52,27 +52,33 @@ namespace Print1
 
                 if (backColor_ != Color.Empty)
                 {
-                    gr.FillRectangle(new Pen(backColor_).Brush, rc);
+                    var b = new SolidBrush(backColor_);
+                    gr.FillRectangle(b, rc);
+                    b.Dispose();
                 }
                 if (topBorderWidth_ > 0)
                 {
                     Pen p = new Pen(color_, topBorderWidth_);
                     gr.DrawLine(p, rc.Left, rc.Top, rc.Right, rc.Top);
+                    p.Dispose();
                 }
                 if (bottomBorderWidth_ > 0)
                 {
                     Pen p = new Pen(color_, bottomBorderWidth_);
                     gr.DrawLine(p, rc.Left, rc.Bottom, rc.Right, rc.Bottom);
+                    p.Dispose();
                 }
                 if (rightBorderWidth_ > 0)
                 {
                     Pen p = new Pen(color_, rightBorderWidth_);
                     gr.DrawLine(p, rc.Right, rc.Bottom, rc.Right, rc.Top);
+                    p.Dispose();
                 }
                 if (leftBorderWidth_ > 0)
                 {
                     Pen p = new Pen(color_, leftBorderWidth_);
                     gr.DrawLine(p, rc.Left, rc.Bottom, rc.Left, rc.Top);
+                    p.Dispose();
                 }
                 if (outerBorderWidth_ > 0)
                 {
@@ -85,6 +91,7 @@ namespace Print1
                     {
                         gr.DrawRectangle(p, rc.X, rc.Y, rc.Width, rc.Height);
                     }
+                    p.Dispose();
                 }
             }
         }
@@ -117,7 +124,9 @@ namespace Print1
             public override void Print(Graphics gr)
             {
                 RectangleF rc = Rectangle;
-                gr.DrawString(text_, font_, new Pen(color_).Brush, rc, Format);
+                var b = new SolidBrush(color_);
+                gr.DrawString(text_, font_, b, rc, Format);
+                b.Dispose();
             }
         }
         public class Page
@@ -143,14 +152,14 @@ namespace Print1
                 List<Item> pageItems = new List<Item>();
                 // The first page also covers the top margin, so it ends at bounds.Top +
                 // bounds.Height; later pages advance by bounds.Height only. Example: Top 50,
-                // Height 1000 gives slices (0,1050], (1050,2050].
+                // Height 1000 gives slices up to 1050, then (1050,2050].
                 float end = begin == 0 ? begin + bounds.Top + bounds.Height : begin + bounds.Height;
                 foreach (Item i in items)
                 {
                     // An item belongs to the slice holding its top edge; the lower bound is
-                    // exclusive, so an item with Top exactly 0 or at or above 0 is never taken and
-                    // Split loops forever while it remains.
-                    if ((i.Rectangle.Top > begin) && (i.Rectangle.Top <= end))
+                    // exclusive, except on the first slice, which also takes items with Top 0 or
+                    // above the page.
+                    if ((i.Rectangle.Top > begin || begin == 0) && (i.Rectangle.Top <= end))
                     {
                         // Moves the item into page coordinates and rewrites its Rectangle in
                         // place, so the caller's items are shifted too. Later pages are shifted

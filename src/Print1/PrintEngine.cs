@@ -113,6 +113,7 @@ namespace Print1
                     gr.PageUnit = GraphicsUnit.Inch;
                     gr.Clear(Color.White);
                     PrintPage(e, gr);
+                    gr.Dispose();
                     images_.Add(bm);
                 }
             }
@@ -134,6 +135,8 @@ namespace Print1
                 RectangleF srs = new RectangleF(0, 0, bm.Width, bm.Height);
                 e.Graphics.DrawImage(bm,dst,srs, GraphicsUnit.Pixel);
                 e.Graphics.Flush();
+                gr.Dispose();
+                bm.Dispose();
             }
             else
             {
@@ -145,6 +148,7 @@ namespace Print1
                 for (int i =0;i<images_.Count;i++)
                 {
                     images_[i].Save(ImageSavePath + "\\" + ImagePrefixe + (images_.Count==1?"":"_page_"+(i+1).ToString()) + ".jpg",System.Drawing.Imaging.ImageFormat.Jpeg);
+                    images_[i].Dispose();
                 }
             }
  

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 
 namespace Print1 
 {
@@ -80,8 +81,8 @@ namespace Print1
             {
                 foreach (var c in columns_)
                 {
-                    c.WidthPolicy = pol;
                     c.Width = width;
+                    c.WidthPolicy = pol;
                 }
             }
             else
@@ -125,8 +126,8 @@ namespace Print1
             {
                 foreach (var c in rows_)
                 {
-                    c.HeightPolicy = pol;
                     c.Height = height;
+                    c.HeightPolicy = pol;
                 }
             }
             else
@@ -242,7 +243,7 @@ namespace Print1
         public Table AddTable(int col,int row,params int[] list)
         {
 
-            object[] l= { new Table(),list };
+            object[] l= new object[] { new Table() }.Concat(list.Cast<object>()).ToArray();
             Dictionary<int, Item> res=Add(col, row, l);
             return res[col] as Table;
         }
@@ -251,7 +252,7 @@ namespace Print1
         public Table AppendTable(params int[] list)
         {
 
-            object[] l = { new Table(), list };
+            object[] l = new object[] { new Table() }.Concat(list.Cast<object>()).ToArray();
             Dictionary<int, Item> res = Append(l);
             return res[0] as Table;
         }
@@ -352,6 +353,8 @@ namespace Print1
                     Item ti = list[i] as Item;
                     if (ti!=null)
                     {
+                        if (last_item != null)
+                            col = last_item.Col + last_item.ColSpan;
                         last_item = ti;
                         was_span = false;
                         was_break = true;

@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Linq;
+using System.Threading;
 using Print1;
 using Xunit;
 
@@ -80,6 +81,11 @@ namespace Print.Tests
 
             // Two items on one start column collide.
             Assert.Throws<ArgumentException>(() => t.Add(0, 9, "a", null, 0, "b"));
+            // Ready items follow one another; AddTable and AppendTable pass their ints on.
+            r = t.Add(0, 10, new Text("a", ""), new Text("b", ""));
+            Assert.Equal(1, r[1].Col);
+            Assert.Equal(2, t.AddTable(0, 11, 2).ColSpan);
+            Assert.Equal(3, t.AppendTable(3).ColSpan);
         }
 
         [Fact]
@@ -106,6 +112,11 @@ namespace Print.Tests
             a.ClearSizes();
             a.SetColumnWidth(3, Table.Column.SizePolicy.Grow, 1);
             Assert.Equal(new[] { 2f, 3f, 0.5f }, a.Columns.Select(c => c.DrawedWidth(g_)));
+            // With no indices the given policy still wins over the size's Fixed.
+            a.SetColumnWidth(1, Table.Column.SizePolicy.Grow);
+            a.SetRowHeight(1, Table.TableRow.SizePolicy.Grow);
+            Assert.All(a.Columns, c => Assert.Equal(Table.Column.SizePolicy.Grow, c.WidthPolicy));
+            Assert.Equal(Table.TableRow.SizePolicy.Grow, a.Rows[0].HeightPolicy);
 
             // A Grow table keeps its width as a minimum.
             var inner = new Table { Width = 10 }.AddTable(0, 0);
@@ -152,6 +163,14 @@ namespace Print.Tests
             // The page keeps its items, moved in place.
             Assert.Equal(4, page.Items.Count);
             Assert.Equal(51, page.Items[2].Rectangle.Top);
+            // Items at top 0 or above it go on the first page.
+            var high = new PreparedPrint.Page();
+            foreach (var y in new float[] { 0, -5 })
+                high.AddItem(new PreparedPrint.Rect { Rectangle = new RectangleF(5, y, 20, 10) });
+            var split = new Thread(() => pages = high.Split(new RectangleF(0, 50, 500, 1000))) { IsBackground = true };
+            split.Start();
+            Assert.True(split.Join(5000));
+            Assert.Equal(2, pages.Single().Items.Count);
         }
     }
 }
