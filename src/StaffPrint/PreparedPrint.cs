@@ -18,18 +18,18 @@ namespace StaffPrint
 
 			/// <summary>
 			/// Removes from items the ones whose top falls in the window (begin, end] and returns
-			/// them shifted into page coordinates; begin then advances to end. An item whose top
-			/// equals begin stays behind, so an item with top exactly 0 is never taken.
+			/// them shifted into page coordinates; begin then advances to end. The first window also
+			/// takes items with top 0 or above the page.
 			/// </summary>
 			private static List<Item> TakePage(RectangleF bounds, ref List<Item> items, ref float begin)
 			{
 				List<Item> rest = new List<Item>();
 				List<Item> taken = new List<Item>();
 				// The first window also covers the top margin. Example: bounds.Top 50 and Height
-				// 700 give a first window of (0, 750], then (750, 1450].
+				// 700 give a first window up to 750, then (750, 1450].
 				float end = begin == 0 ? begin + bounds.Top + bounds.Height : begin + bounds.Height;
 				foreach (Item it in items)
-					if (it.Rectangle.Top <= begin || it.Rectangle.Top > end)
+					if ((it.Rectangle.Top <= begin && begin != 0) || it.Rectangle.Top > end)
 						rest.Add(it);
 					else
 					{
@@ -45,8 +45,8 @@ namespace StaffPrint
 
 			/// <summary>
 			/// Cuts the page into paper pages of bounds.Height each. The loop ends only once every
-			/// item has been taken, so an item that no window ever takes (top at or below 0, NaN)
-			/// keeps it running. Split moves the shared Item objects it is given.
+			/// item has been taken, so an item that no window ever takes (top NaN) keeps it
+			/// running. Split moves the shared Item objects it is given.
 			/// </summary>
 			public List<Page> Split(RectangleF bounds)
 			{
@@ -114,28 +114,33 @@ namespace StaffPrint
 				RectangleF rectangle = Rectangle;
 				if (backColor_ != Color.Empty)
 				{
-					var pen = new Pen(backColor_);
-					gr.FillRectangle(pen.Brush, rectangle);
+					var brush = new SolidBrush(backColor_);
+					gr.FillRectangle(brush, rectangle);
+					brush.Dispose();
 				}
 				if (topBorderWidth_ > 0)
 				{
 					var pen = new Pen(color_, topBorderWidth_);
 					gr.DrawLine(pen, rectangle.Left, rectangle.Top, rectangle.Right, rectangle.Top);
+					pen.Dispose();
 				}
 				if (bottomBorderWidth_ > 0)
 				{
 					var pen = new Pen(color_, bottomBorderWidth_);
 					gr.DrawLine(pen, rectangle.Left, rectangle.Bottom, rectangle.Right, rectangle.Bottom);
+					pen.Dispose();
 				}
 				if (rightBorderWidth_ > 0)
 				{
 					var pen = new Pen(color_, rightBorderWidth_);
 					gr.DrawLine(pen, rectangle.Right, rectangle.Bottom, rectangle.Right, rectangle.Top);
+					pen.Dispose();
 				}
 				if (leftBorderWidth_ > 0)
 				{
 					var pen = new Pen(color_, leftBorderWidth_);
 					gr.DrawLine(pen, rectangle.Left, rectangle.Bottom, rectangle.Left, rectangle.Top);
+					pen.Dispose();
 				}
 				if (outerBorderWidth_ > 0)
 				{
@@ -144,6 +149,7 @@ namespace StaffPrint
 						gr.DrawEllipse(pen, rectangle.X, rectangle.Y, rectangle.Width, rectangle.Height);
 					else
 						gr.DrawRectangle(pen, rectangle.X, rectangle.Y, rectangle.Width, rectangle.Height);
+					pen.Dispose();
 				}
 			}
 			public Color backColor_ = Color.Empty;
@@ -174,8 +180,9 @@ namespace StaffPrint
 			public override void Print(Graphics gr)
 			{
 				RectangleF rectangle = Rectangle;
-				var pen = new Pen(color_);
-				gr.DrawString(text_, font_, pen.Brush, rectangle, Format);
+				var brush = new SolidBrush(color_);
+				gr.DrawString(text_, font_, brush, rectangle, Format);
+				brush.Dispose();
 			}
 		}
 	}

@@ -118,6 +118,7 @@ namespace StaffPrint
                     g2.Clear(Color.White);
 
                     PrintPage(e, g2);
+                    g2.Dispose();
                     images_.Add(bt);
                 }
             }
@@ -142,6 +143,8 @@ namespace StaffPrint
                     RectangleF src = new RectangleF(0, 0, bt.Width, bt.Height);
                     e.Graphics.DrawImage(bt, bounds, src, GraphicsUnit.Pixel);
                     e.Graphics.Flush();
+                    g2.Dispose();
+                    bt.Dispose();
                 }
                 else
                     PrintPage(e, e.Graphics);
@@ -150,7 +153,10 @@ namespace StaffPrint
             if (!e.HasMorePages && PrintToImage && (!(doc_.PrintController.IsPreview)) && (images_.Count > 0))
             {
                 for (int i = 0; i < images_.Count; i++)
+                {
                     images_[i].Save(ImageSavePath + "\\" + ImagePrefixe + (images_.Count > 1 ? ("_page_" + (i + 1).ToString()) : "") + ".jpg", System.Drawing.Imaging.ImageFormat.Jpeg);
+                    images_[i].Dispose();
+                }
             }
 
 

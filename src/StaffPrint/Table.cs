@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace StaffPrint
@@ -271,11 +272,11 @@ namespace StaffPrint
         {
             // The result is indexed by col, so list must not move the table to another column
             // before it is placed.
-            return Add(col, row, new Table(), list)[col] as Table;
+            return Add(col, row, new object[] { new Table() }.Concat(list.Cast<object>()).ToArray())[col] as Table;
         }
         public Table AppendTable(params int[] list)
         {
-            return Append(new Table(), list)[0] as Table;
+            return Append(new object[] { new Table() }.Concat(list.Cast<object>()).ToArray())[0] as Table;
         }
         public Dictionary<int, Item> Insert(int col, params object[] list)
         {
@@ -377,6 +378,7 @@ namespace StaffPrint
                     Item it = list[i] as Item;
                     if (it != null)
                     {
+                        if (lastad != null) colcurrent = lastad.Col + lastad.ColSpan;
                         lastad = it;
                         spadded = false;
                         lastread = true;
