@@ -16,7 +16,7 @@ public class EligibilityAndStatisticsTests
 
     private static object Scalar(string sql, object args = null) => Mapper.Scalar(Adapt.Open, null, sql, args);
 
-    // The client refresh of the 271 import, as BillingManagerForm.2.cs runs it.
+    // The client refresh of the 271 import, as BillingManagerForm.Imports.cs runs it.
     private const string ClientUpdate = "update telbelia_global.client c left outer join kdcbilling.vlasteligibility le ON le.medicaid = c.medicaid left outer join kdcbilling.eligibility e on e.member = le.medicaid and e.date = le.lastdate set c.eligible = e.eligible, c.eligibilitydate = e.date";
 
     [Fact]
