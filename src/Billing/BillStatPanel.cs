@@ -86,7 +86,7 @@ namespace Billing
 			var percentage = (int)updPercentage_.Value;
 			var linesByProviders = lineGroups.GroupBy(x => x.Provider).ToDictionary(x => x.Key, x => x.ToList());
 
-			var afterHours = new List<string>();
+			var providersWithAverage = new List<string>();
 			// The first row holds each provider's estimated average in large bold text.
 			var rowIndex = grid_.Rows.Add();
 			grid_[1, rowIndex].Value = "Estimated Amount:";
@@ -98,11 +98,11 @@ namespace Billing
 					group.AverageToBill = ServiceLineFacade.CalculateAverage(linesInGroup, percentage);
 					// Every group of one provider gets the same average, so the top row is written
 					// only once per provider.
-					if (!afterHours.Contains(group.Provider))
+					if (!providersWithAverage.Contains(group.Provider))
 					{
 						grid_[group.Provider, rowIndex].Value = group.AverageToBill;
 						grid_[group.Provider, rowIndex].Style.Font = new Font(grid_.Font.FontFamily, 12, FontStyle.Bold);
-						afterHours.Add(group.Provider);
+						providersWithAverage.Add(group.Provider);
 					}
 					group.DifferenceToBill = group.TotalToBill - group.AverageToBill;
 				}

@@ -65,18 +65,17 @@ namespace Billing
 
             var filter = linePanel.CreateFilter();
 
-            var sm = CMN.Adapt.Open;
             // Service lines for the period are updated from recent RA data before they are loaded,
             // so the loaded list includes that update.
             RARecentLineFacade.Instance.UpdateServiceLines(
-                sm,
+                CMN.Adapt.Open,
                 _screenService.From,
                 _screenService.To);
 
-            var ll = ServiceLineFacade.Instance.GetList(CMN.Adapt.Open, _screenService.From, _screenService.To, filter, linePanel.GetRALoadingType == RALoadingType.All, form);
+            var lines = ServiceLineFacade.Instance.GetList(CMN.Adapt.Open, _screenService.From, _screenService.To, filter, linePanel.GetRALoadingType == RALoadingType.All, form);
 
             // Temporary Logic of Rendering Provider
-            foreach (var l in ll)
+            foreach (var l in lines)
             {
                 // The rendering provider is the first PA provider record for the Medicaid ID whose
                 // date range covers the service date, inclusive at both ends; with no match it is
@@ -88,14 +87,14 @@ namespace Billing
             // lines of the same pair are dropped, whatever their service date.
             if (chkSkipDuplicates.Checked)
             {
-                HashSet<ServiceLine> myset = new HashSet<ServiceLine>(
-                    ll.GroupBy(e => new { e.Medicaid, e.Provider }).SelectMany(c => c.Skip(1)));
+                HashSet<ServiceLine> duplicates = new HashSet<ServiceLine>(
+                    lines.GroupBy(e => new { e.Medicaid, e.Provider }).SelectMany(c => c.Skip(1)));
 
-                if (myset.Any())
-                    ll.RemoveAll(myset.Contains);
+                if (duplicates.Any())
+                    lines.RemoveAll(duplicates.Contains);
             }
-            linePanel.SetLines(ll);
-            linePanel.ShowLines(ll, progress);
+            linePanel.SetLines(lines);
+            linePanel.ShowLines(lines, progress);
 
 
             // The count comes from the grid rows, not from the loaded list.
@@ -234,10 +233,10 @@ namespace Billing
 
         private void btnPDFilter_Click(object sender, EventArgs e)
         {
-            var butt = sender as Button;
-            if (butt != null)
+            var button = sender as Button;
+            if (button != null)
             {
-                var d = butt.Tag as DTime;
+                var d = button.Tag as DTime;
 
                 var f = new AskDate();
                 // With no date stored on the button the dialog opens on today.
@@ -247,8 +246,8 @@ namespace Billing
                 if (f.ShowDialog() == DialogResult.OK)
                 {
                     // Clearing the date in the dialog also clears the button's stored date.
-                    butt.Tag = f.Date == null ? null : new DTime(f.Date.Date.Date);
-                    butt.Text = DTime.ToMMddyyyy(f.Date, "/");
+                    button.Tag = f.Date == null ? null : new DTime(f.Date.Date.Date);
+                    button.Text = DTime.ToMMddyyyy(f.Date, "/");
                 }
             }
         }

@@ -103,7 +103,6 @@ namespace Billing
 
             grid_ = grid;
 
-            cEligibility = (System.Windows.Forms.DataGridViewTextBoxColumn)grid.Columns["cEligibility"];
             cCheck = (System.Windows.Forms.DataGridViewCheckBoxColumn)grid.Columns["cCheck"];
             cEligibility = (System.Windows.Forms.DataGridViewTextBoxColumn)grid.Columns["cEligibility"];
             cName = (System.Windows.Forms.DataGridViewTextBoxColumn)grid.Columns["cName"];
@@ -386,7 +385,6 @@ namespace Billing
 
                 if (sl != null)
                 {
-                    var rate = new PayRate() { AmountPerUnit = sl.Rate != null ? sl.Rate.Value : 0.0f, Modifier = sl.Mod };
                     var dlg = new RateEdit(sl);
 
                     var result = dlg.ShowDialog();
@@ -1278,9 +1276,9 @@ namespace Billing
 
                 try
                 {
-                    var rols = SQLCommandFactory.Current.Update<ServiceLine>(processed.Values.ToList(), x => x.Label).CreateCommand(conn, trn);
+                    var command = SQLCommandFactory.Current.Update<ServiceLine>(processed.Values.ToList(), x => x.Label).CreateCommand(conn, trn);
 
-                    rols.ExecuteNonQuery();
+                    command.ExecuteNonQuery();
 
                     trn.Commit();
 
@@ -1414,7 +1412,7 @@ namespace Billing
         /// </summary>
         public void AdjustPerNodeRobot()
         {
-            var lst = Engine.GetMMISPasswords(TELBELIA.ConnectConfig.ConnectToCloud);
+            var mmisPasswords = Engine.GetMMISPasswords(TELBELIA.ConnectConfig.ConnectToCloud);
 
             var lines = CheckedLines.Where(l => ServiceLineFacade.Instance.IsAdjustable(l.Value)).ToDictionary(x => x.Key, x => x.Value);
 
@@ -1433,8 +1431,8 @@ namespace Billing
 
                     foreach (var pair in ra.GroupBy(l => l.Provider))
                     {
-                        var credi = lst.FirstOrDefault(f => f.ProviderId == pair.Key);
-                        if (credi == null)
+                        var credential = mmisPasswords.FirstOrDefault(f => f.ProviderId == pair.Key);
+                        if (credential == null)
                         {
                             MessageBox.Show($"MMIS credentials not found for provider {pair.Key}");
                             continue;
@@ -1448,15 +1446,15 @@ namespace Billing
                             var sl = lines.Values.FirstOrDefault(f => f.ServiceDate == line.Key.Date && f.Provider == line.Key.Provider && f.Medicaid == line.Key.Medicaid);
                             // The highest ICN in the group is used as the claim to adjust.
                             var icn = line.Value.OrderBy(x => x.ICN).Last().ICN;
-                            List<string> tt = new List<string>();
+                            List<string> row = new List<string>();
                             // Login and password go only on the first row of each provider's file.
                             // Later rows leave those columns empty.
-                            tt.Add(rows.Any() ? "" : credi.Login);
-                            tt.Add(rows.Any() ? "" : credi.Password);
-                            tt.Add(icn.ToString());
-                            tt.Add(sl.ToBill.ToString());
+                            row.Add(rows.Any() ? "" : credential.Login);
+                            row.Add(rows.Any() ? "" : credential.Password);
+                            row.Add(icn.ToString());
+                            row.Add(sl.ToBill.ToString());
 
-                            rows.Add(tt);
+                            rows.Add(row);
                         }
 
                         // The GUID gives each file its own folder, so runs never overwrite each
