@@ -139,7 +139,7 @@ namespace StaffPrint
                     bt.RotateFlip(RotateFlipType.Rotate180FlipNone);
                     // The size in inches is pixels divided by dpi, to match the page unit of
                     // inches.
-                    RectangleF bounds = new RectangleF(0, 0, (float)bt.Width / bt.HorizontalResolution, (float)bt.Height / bt.VerticalResolution);
+                    RectangleF bounds = new RectangleF(0, 0, bt.Width / bt.HorizontalResolution, bt.Height / bt.VerticalResolution);
                     RectangleF src = new RectangleF(0, 0, bt.Width, bt.Height);
                     e.Graphics.DrawImage(bt, bounds, src, GraphicsUnit.Pixel);
                     e.Graphics.Flush();

@@ -8,7 +8,7 @@ namespace StaffPrint
 {
     public class Table : Item
     {
-        public Table.u.SizePolicy DefaultRowSizePolicy = Table.u.SizePolicy.Autosize; 
+        public Table.TableRow.SizePolicy DefaultRowSizePolicy = Table.TableRow.SizePolicy.Autosize; 
         public Table.Column.SizePolicy DefaultColumnSizePolicy = Table.Column.SizePolicy.Percent; 
 
         public float innerBorderWidth_ = 0;
@@ -37,7 +37,7 @@ namespace StaffPrint
           {
               i.W = null;
           }
-          foreach (Table.u i in GetRows())
+          foreach (Table.TableRow i in GetRows())
           {
               i.H = null;
           }
@@ -62,9 +62,9 @@ namespace StaffPrint
             }
             return res;
         }
-        private List<Table.u> GetRows()
+        private List<Table.TableRow> GetRows()
         {
-            List<Table.u> res = new List<Table.u>();
+            List<Table.TableRow> res = new List<Table.TableRow>();
             foreach (Item it in GetItems())
             {
                 if (it.GetType() == typeof(Table))
@@ -88,7 +88,7 @@ namespace StaffPrint
         /// </summary>
         private string Key(int col, int row)
         {
-            Table.u rw = Rows.Count > row ? Rows[row] : null;
+            Table.TableRow rw = Rows.Count > row ? Rows[row] : null;
             Column c = Columns.Count > col ? Columns[col] : null;
             // An index past the last row or column gives no key, so GetItem returns null and does
             // not throw.
@@ -132,7 +132,7 @@ namespace StaffPrint
                 }
             }
         }
-        public void SetRowHeight(float height, Table.u.SizePolicy pol, params int[] rows)
+        public void SetRowHeight(float height, Table.TableRow.SizePolicy pol, params int[] rows)
         {
             foreach (int rw in rows)
             {
@@ -141,7 +141,7 @@ namespace StaffPrint
                 Rows[rw].HeightPolicy = pol;
             }
         }
-        public void SetRowHeight(Table.u.SizePolicy pol, params int[] rows)
+        public void SetRowHeight(Table.TableRow.SizePolicy pol, params int[] rows)
         {
             foreach (int rw in rows)
             {
@@ -187,7 +187,7 @@ namespace StaffPrint
         #region Main data
         private Dictionary<string, RectangleStyle> cellStyles_=new Dictionary<string, RectangleStyle>();
         protected Dictionary<string, Item> items_=new Dictionary<string, Item>();
-        private List<Table.u> rows_=new List<Table.u>();
+        private List<Table.TableRow> rows_=new List<Table.TableRow>();
         private List<Table.Column> columns_ = new List<Column>();
         #endregion		
 		/// <summary>
@@ -457,11 +457,11 @@ namespace StaffPrint
         /// Add row of the size policy stored in the DefaultRowSizePolicy
         /// </summary>
         /// <returns></returns>
-        public Table.u AddRow()
+        public Table.TableRow AddRow()
         {
             // The constructor of the row adds it to the table, so the return value need not be
             // added again.
-            return new Table.u(this, DefaultRowSizePolicy);
+            return new Table.TableRow(this, DefaultRowSizePolicy);
         }
         /// <summary>
         /// Add rows if it not exists
@@ -605,11 +605,11 @@ namespace StaffPrint
             //if we are here than parent is content depended - we have to pull neccessary width out of it
             {
                 float hgt = 0;
-                foreach (Table.u cl in rows_)
+                foreach (Table.TableRow cl in rows_)
                 {
                     // A Percent row needs the table height first, so a content-sized table cannot
                     // hold one.
-                    if (cl.HeightPolicy == Table.u.SizePolicy.Percent)
+                    if (cl.HeightPolicy == Table.TableRow.SizePolicy.Percent)
                         throw new Exception("row " + cl.Index.ToString() + " is percentable, but table is content depended");
                     hgt = hgt + cl.DrawedHeight(gr);
                 }
@@ -629,7 +629,7 @@ namespace StaffPrint
         /// <summary>
         /// list of rows
         /// </summary>
-        public List<Table.u> Rows
+        public List<Table.TableRow> Rows
         {
             get
             {
@@ -654,9 +654,9 @@ namespace StaffPrint
         /// </summary>
         /// <param name="key"></param>
         /// <returns></returns>
-        public Table.u GetRow(string key)
+        public Table.TableRow GetRow(string key)
         {
-            foreach (Table.u cl in rows_)
+            foreach (Table.TableRow cl in rows_)
             {
                 if (cl.Key == key) return cl;
             }
@@ -859,7 +859,7 @@ namespace StaffPrint
         }
 
 
-        public class u
+        public class TableRow
         {
             public FloatEx H = null;
             public SizePolicy HeightPolicy
@@ -876,9 +876,9 @@ namespace StaffPrint
             public enum SizePolicy { Fixed = 1, Grow, Autosize, Percent };
             private float height_=0;
             private Table table_;
-            private SizePolicy heightPolicy_ = Table.u.SizePolicy.Percent;
+            private SizePolicy heightPolicy_ = Table.TableRow.SizePolicy.Percent;
             private int extendFactor_ = 1;
-            public u(Table parent, Table.u.SizePolicy pol)
+            public TableRow(Table parent, Table.TableRow.SizePolicy pol)
             {
                 table_ = parent;
                 heightPolicy_ = pol;
@@ -931,12 +931,12 @@ namespace StaffPrint
                         int growcnt = 0;
                         for (int i = it.Row; i <= it.Row + it.RowSpan - 1; i++)
                         {
-                            Table.u.SizePolicy pol = table_.Rows[i].HeightPolicy;
-                            if (pol == StaffPrint.Table.u.SizePolicy.Fixed)
+                            Table.TableRow.SizePolicy pol = table_.Rows[i].HeightPolicy;
+                            if (pol == StaffPrint.Table.TableRow.SizePolicy.Fixed)
                             {
                                 it_hgt -= table_.Rows[i].DrawedHeight(gr);
                             }
-                            else if (pol == StaffPrint.Table.u.SizePolicy.Grow)
+                            else if (pol == StaffPrint.Table.TableRow.SizePolicy.Grow)
                             {
                                 it_hgt -= table_.Rows[i].Height;
                                 growcnt++;
@@ -962,21 +962,21 @@ namespace StaffPrint
 
                 switch (heightPolicy_)
                 {
-                    case StaffPrint.Table.u.SizePolicy.Fixed:
+                    case StaffPrint.Table.TableRow.SizePolicy.Fixed:
                         res = height_;
                         break;
-                    case StaffPrint.Table.u.SizePolicy.Grow:
+                    case StaffPrint.Table.TableRow.SizePolicy.Grow:
                         res = GrowHeight(height_, gr);
                         break;
-                    case StaffPrint.Table.u.SizePolicy.Autosize:
+                    case StaffPrint.Table.TableRow.SizePolicy.Autosize:
                         res = GrowHeight(0, gr);
                         break;
-                    case StaffPrint.Table.u.SizePolicy.Percent:
+                    case StaffPrint.Table.TableRow.SizePolicy.Percent:
                         int percentfactors = 0;
                         float rem = table_.DrawedHeight(gr);
-                        foreach (Table.u rw in table_.rows_)
+                        foreach (Table.TableRow rw in table_.rows_)
                         {
-                            if (rw.HeightPolicy == Table.u.SizePolicy.Percent)
+                            if (rw.HeightPolicy == Table.TableRow.SizePolicy.Percent)
                             {
                                 percentfactors += rw.ExtendFactor == 0 ? 1 : rw.ExtendFactor;
 
@@ -1016,7 +1016,7 @@ namespace StaffPrint
                 get
                 {
                     int i = -1;
-                    foreach (Table.u rw in table_.rows_)
+                    foreach (Table.TableRow rw in table_.rows_)
                     {
                         i++;
                         if (rw == this) return i;
