@@ -571,16 +571,16 @@ namespace Print1
 			// A thin outer border makes the box visible even when ItemBorders has no widths.
 			box.outerBorderWidth_ = 0.01f;
 			res.Add(box);
-			PreparedPrint.Text black = new PreparedPrint.Text((checked_ ? symbol_ : ' ').ToString(), Style);
-			black.Format.Alignment = StringAlignment.Near;
-			black.ZOrder = ZOrder;
-			var r0 = DrawedRectangle(gr);
-			var r1 = Size(gr);
+			PreparedPrint.Text mark = new PreparedPrint.Text((checked_ ? symbol_ : ' ').ToString(), Style);
+			mark.Format.Alignment = StringAlignment.Near;
+			mark.ZOrder = ZOrder;
+			var rect = DrawedRectangle(gr);
+			var glyph = Size(gr);
 			// The rectangle is square, sized from the glyph height. Shifting the near-aligned
 			// glyph by half of (height − width) moves the narrower glyph to the middle.
-			r0.X += (r1.Height - r1.Width) / 2;
-			black.Rectangle = r0;
-			res.Add(black);
+			rect.X += (glyph.Height - glyph.Width) / 2;
+			mark.Rectangle = rect;
+			res.Add(mark);
 			return res;
 		}
 
@@ -709,8 +709,7 @@ namespace Print1
 			}
 			if (heightPolicy_ == SizePolicy.ExtendByParent)
 			{
-				RectangleF r = CellRectangle(gr);
-				float h = r.Height;
+				float h = CellRectangle(gr).Height;
 				H = new FloatEx(h);
 				return h;
 			}

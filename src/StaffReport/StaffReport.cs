@@ -344,11 +344,9 @@ namespace StaffReport
 
         private float GetSize(Graphics g)
         {
-            Style s = Style;
-            string _t = "v";
             using (var font = Font)
             {
-                return g.MeasureString(_t, font).Height;
+                return g.MeasureString("v", font).Height;
             }
         }
         public override void Print(Graphics g)
