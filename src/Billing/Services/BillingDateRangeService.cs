@@ -178,9 +178,8 @@ namespace Billing.Services
         private DateTime HalfEnd(DateTime dt)
         {
             var monthStart = dt.AddDays(1 - dt.Day);
-            var isLongMonth = (monthStart.AddMonths(1).AddDays(-1) - monthStart).Days == 28;
-            var halfmonthEnd = monthStart.AddDays((isLongMonth ? 14 : 15) - 1);
-            return halfmonthEnd;
+            var isLeapFebruary = (monthStart.AddMonths(1).AddDays(-1) - monthStart).Days == 28;
+            return monthStart.AddDays((isLeapFebruary ? 14 : 15) - 1);
         }
     }
 }
